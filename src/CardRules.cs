@@ -202,7 +202,7 @@ namespace KCMDeckBuilder
         private static bool Usable(CardInfo c) =>
             !c.name.StartsWith("!") && !Excluded.Contains(c.name) &&
             c.temple == CardTemple.Nature && !c.appearanceBehaviour.Contains(CardAppearance.SpecialCardBack) &&
-            HasArt(c);
+            (Plugin.ShowCardsWithoutArt.Value || HasArt(c));
 
         /// <summary>A card can be drawn at all: a portrait, or a decal/portrait a loader supplies.</summary>
         private static bool HasArt(CardInfo c)

@@ -422,7 +422,7 @@ namespace KCMDeckBuilder
             tipCache.Clear();
             savedCardsCache.Clear();
             searchCache.Clear();
-            pool = DeckLogic.BuildPool(starterNames);
+            pool = CardRules.CardPool();
             filters = DeckLogic.Filters(pool);
             // A filter the new pool does not offer, restored or not, becomes ALL.
             if (Array.IndexOf(filters, filter) < 0) filter = "ALL";

@@ -30,6 +30,17 @@ namespace KCMDeckBuilder
         internal static ConfigEntry<bool> AllowSpecial;
         internal static ConfigEntry<string> Items;
         internal static ConfigEntry<string> Totem;
+        internal static ConfigEntry<int> MaxRareCards;
+        internal static ConfigEntry<bool> ShowCardsWithoutArt;
+        internal static ConfigEntry<int> RandomDeckSize;
+        internal static ConfigEntry<bool> RandomRabbitPelts;
+        internal static ConfigEntry<bool> RememberView;
+        internal static ConfigEntry<bool> HoverSound;
+        internal static ConfigEntry<bool> BlinkHighlight;
+        internal static ConfigEntry<string> LastView;
+        // The entries the settings page shows and DEFAULTS resets; never the deck, items, totem
+        // or the internal entries.
+        internal static ConfigEntryBase[] Settings;
         private static ConfigEntry<bool> legacySelected;
         private static StarterDeckManager.FullStarterDeck apiDeck;
 
@@ -49,6 +60,21 @@ namespace KCMDeckBuilder
                 "Comma-separated item IDs the custom deck run starts with (at most 3). Empty = the game's usual items. Usually set on the ITEMS & TOTEM page.");
             Totem = Config.Bind("Run start", "Totem", "",
                 "Totem the custom deck run starts with, as Tribe:Sigil (e.g. Bird:Flying). Empty = no totem. Usually set on the ITEMS & TOTEM page.");
+            MaxRareCards = Config.Bind("Rules", "MaxRareCards", 0, "Maximum number of rare cards. 0 = no limit.");
+            ShowCardsWithoutArt = Config.Bind("Rules", "ShowCardsWithoutArt", false,
+                "Also offer cards that have no portrait (mostly unused or unfinished ones).");
+            RandomDeckSize = Config.Bind("Random", "RandomDeckSize", 5,
+                "How many cards RANDOM picks, pelts included (at least 1). Never more than MaxCards.");
+            RandomRabbitPelts = Config.Bind("Random", "RandomRabbitPelts", false,
+                "RANDOM adds 2 Rabbit pelts, like the game's own starter decks.");
+            RememberView = Config.Bind("Display", "RememberView", true,
+                "Open the builder on the page, tab, sort, pack and search you left.");
+            HoverSound = Config.Bind("Display", "HoverSound", true, "Click sound when the cursor moves onto a button or card.");
+            BlinkHighlight = Config.Bind("Display", "BlinkHighlight", true,
+                "Buttons under the cursor blink like the game's menus. false = a steady highlight.");
+            LastView = Config.Bind("Internal", "LastView", "", "The builder's last view (page|filter|sort|pack|search).");
+            Settings = new ConfigEntryBase[] { MaxCards, MaxCopies, MaxRareCards, OnlyUnlocked, AllowSpecial,
+                ShowCardsWithoutArt, RandomDeckSize, RandomRabbitPelts, RememberView, HoverSound, BlinkHighlight };
             legacySelected = Config.Bind("Internal", SelectedKey, false,
                 "Only read when upgrading from 1.x. The choice is now kept in the API's ModdedSaveFile.gwsave.");
             DeckStorage.Init(Paths.ConfigPath);

@@ -98,7 +98,7 @@ internal static class RunStart
             // A modded tribe's icon is returned as the whole texture, with full UVs and aspect 1.
             try { return TribeManager.GetTribeIcon(t, false); } catch { return null; }
         }
-        Sprite icon = TribeIcon(t);
+        Sprite icon = TribeSprite(t);
         if (icon == null || icon.texture == null) return null;
         Rect r = icon.textureRect;
         // This converts the sprite's pixel rect into 0–1 UVs. For example, a 32x32 rect at (64,0)
@@ -253,7 +253,7 @@ internal static class RunStart
         }
     }
 
-    internal static Sprite TribeIcon(Tribe t)
+    internal static Sprite TribeSprite(Tribe t)
     {
         Sprite s;
         if (!tribeIcons.TryGetValue(t, out s))

@@ -1,0 +1,205 @@
+// Stand-in for Unity's immediate-mode GUI: events, hit tests, scroll views, text fields and the
+// clipboard work; textures are not drawn, and the texts of each Repaint are kept for the host.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold }
+    public enum TextClipping { Overflow, Clip }
+
+    public class Event
+    {
+        public static Event current { get; set; }
+        public EventType type { get; set; }
+        public int button { get; set; }
+        public KeyCode keyCode { get; set; }
+        public char character { get; set; }
+        public bool shift { get; set; }
+        public bool control { get; set; }
+        public bool command { get; set; }
+        // Kept in screen pixels; read in the coordinates of the scroll view and matrix in force.
+        internal Vector2 rawMouse;
+        public Vector2 mousePosition
+        {
+            get => GUI.ToLocal(rawMouse);
+            set => rawMouse = GUIUtility.GUIToScreenPoint(value);
+        }
+        public void Use() => type = EventType.Used;
+    }
+
+    public sealed class ExitGUIException : System.Exception { }
+
+    public class GUIContent
+    {
+        public static readonly GUIContent none = new GUIContent("");
+        public string text;
+        public GUIContent(string text) { this.text = text; }
+    }
+
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+    }
+
+    public class GUIStyleState
+    {
+        public Texture2D background;
+        public Color textColor;
+    }
+
+    public class GUIStyle
+    {
+        public static GUIStyle none { get; } = new GUIStyle();
+        public GUIStyleState normal = new GUIStyleState();
+        public Font font;
+        public int fontSize;
+        public FontStyle fontStyle;
+        public TextAnchor alignment;
+        public bool wordWrap, richText;
+        public TextClipping clipping;
+        public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset();
+        public float fixedWidth;
+
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other)
+        {
+            font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
+            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
+            normal = new GUIStyleState { background = other.normal.background, textColor = other.normal.textColor };
+        }
+
+        // A fixed-pitch estimate: each character 0.6 of the font size wide, lines 1.2 high.
+        private float Size => fontSize > 0 ? fontSize : 13f;
+        public Vector2 CalcSize(GUIContent content) =>
+            new Vector2(content.text.Split('\n').Max(l => l.Length) * Size * 0.6f, content.text.Split('\n').Length * Size * 1.2f);
+        public float CalcHeight(GUIContent content, float width)
+        {
+            int perLine = Mathf.Max(1, (int)(width / (Size * 0.6f)));
+            return content.text.Split('\n').Sum(l => Mathf.Max(1, (l.Length + perLine - 1) / perLine)) * Size * 1.2f;
+        }
+    }
+
+    public class GUISettings
+    {
+        public Color cursorColor, selectionColor;
+    }
+
+    public class GUISkin : ScriptableObject
+    {
+        public Font font;
+        public GUIStyle label = new GUIStyle();
+        public GUIStyle verticalScrollbar = new GUIStyle(), verticalScrollbarThumb = new GUIStyle();
+        public GUIStyle verticalScrollbarUpButton = new GUIStyle(), verticalScrollbarDownButton = new GUIStyle();
+        public GUISettings settings = new GUISettings();
+    }
+
+    public static class GUI
+    {
+        internal static readonly List<KeyValuePair<string, Rect>> drawn = new List<KeyValuePair<string, Rect>>();
+        // Open scroll views: where each one's content origin and visible area are on screen.
+        private static readonly Stack<KeyValuePair<Vector2, Rect>> views = new Stack<KeyValuePair<Vector2, Rect>>();
+        private static Rect? focused; // The text field with the keyboard, by its screen rect.
+
+        public static GUISkin skin { get; set; } = new GUISkin();
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static Color color { get; set; } = Color.white;
+
+        internal static void BeginFrame()
+        {
+            views.Clear();
+            matrix = Matrix4x4.identity;
+        }
+
+        private static Vector2 Origin => views.Count > 0 ? views.Peek().Key : Vector2.zero;
+        internal static Vector2 ToScreen(Vector2 p) => matrix.MultiplyPoint(p + Origin);
+        internal static Vector2 ToLocal(Vector2 screen) => (Vector2)matrix.inverse.MultiplyPoint(screen) - Origin;
+        private static Rect ToScreen(Rect r)
+        {
+            Vector2 a = ToScreen(r.position), b = ToScreen(new Vector2(r.xMax, r.yMax));
+            return new Rect(a.x, a.y, b.x - a.x, b.y - a.y);
+        }
+        // Inside the innermost scroll view's visible area, or anywhere outside scroll views.
+        private static bool Visible(Vector2 screen) => views.Count == 0 || views.Peek().Value.Contains(screen);
+
+        private static bool Pressed(Rect r, int button)
+        {
+            Event e = Event.current;
+            return e.type == EventType.MouseDown && e.button == button && r.Contains(e.mousePosition) && Visible(e.rawMouse);
+        }
+
+        private static void Record(Rect r, string text)
+        {
+            Rect s = ToScreen(r);
+            if (Event.current.type == EventType.Repaint && text.Length > 0 && Visible(s.center))
+                drawn.Add(new KeyValuePair<string, Rect>(text, s));
+        }
+
+        public static bool Button(Rect r, GUIContent content, GUIStyle style)
+        {
+            Record(r, content.text);
+            if (!Pressed(r, 0)) return false;
+            Event.current.Use();
+            return true;
+        }
+
+        public static void Label(Rect r, string text, GUIStyle style) => Record(r, text);
+        public static void Box(Rect r, GUIContent content, GUIStyle style) => Record(r, content.text);
+        public static void DrawTexture(Rect r, Texture tex) { }
+        public static void DrawTextureWithTexCoords(Rect r, Texture tex, Rect uv) { }
+
+        public static string TextField(Rect r, string text, GUIStyle style) => TextField(r, text, 0, style);
+        public static string TextField(Rect r, string text, int maxLength, GUIStyle style)
+        {
+            Event e = Event.current;
+            Rect s = ToScreen(r);
+            if (e.type == EventType.MouseDown && e.button == 0)
+            {
+                if (Pressed(r, 0)) { focused = s; e.Use(); }
+                else if (focused.Equals(s)) focused = null;
+            }
+            else if (e.type == EventType.KeyDown && focused.Equals(s))
+            {
+                if (e.keyCode == KeyCode.Backspace && text.Length > 0) text = text.Substring(0, text.Length - 1);
+                else if (e.keyCode == KeyCode.Return) focused = null;
+                else if (e.character >= ' ' && (maxLength <= 0 || text.Length < maxLength)) text += e.character;
+                e.Use();
+            }
+            Record(r, text);
+            return text;
+        }
+
+        public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view) =>
+            BeginScrollView(position, scroll, view, false, false);
+        public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view, bool alwaysHorizontal, bool alwaysVertical)
+        {
+            Rect area = ToScreen(position);
+            if (views.Count > 0)
+            {
+                // Only what is visible in the outer view too.
+                Rect outer = views.Peek().Value;
+                float x0 = Mathf.Max(area.x, outer.x), y0 = Mathf.Max(area.y, outer.y);
+                area = new Rect(x0, y0, Mathf.Max(0f, Mathf.Min(area.xMax, outer.xMax) - x0), Mathf.Max(0f, Mathf.Min(area.yMax, outer.yMax) - y0));
+            }
+            views.Push(new KeyValuePair<Vector2, Rect>(Origin + position.position - scroll, area));
+            return scroll;
+        }
+        public static void EndScrollView() => views.Pop();
+    }
+
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = "";
+        public static Vector2 GUIToScreenPoint(Vector2 p) => GUI.ToScreen(p);
+        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot)
+        {
+            Vector3 p = GUI.ToScreen(pivot);
+            GUI.matrix = Matrix4x4.TRS(p, Quaternion.identity, new Vector3(scale.x, scale.y, 1f))
+                * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
+        }
+    }
+}
