@@ -398,7 +398,7 @@ namespace GBC
 {
     public class PixelText : MonoBehaviour
     {
-        private Font defaultFont = null;
+        protected Font defaultFont;
 
         public string Text => GetComponentInChildren<UnityEngine.UI.Text>(true)?.text;
         public void SetText(string text, bool immediate)
