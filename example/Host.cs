@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using DiskCardGame;
 using HarmonyLib;
-using KCMDeckBuilder;
 using UnityEngine;
 
 namespace KCMDeckBuilder.Example

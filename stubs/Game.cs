@@ -19,18 +19,18 @@ namespace DiskCardGame
 {
     public enum Tribe { None, Squirrel, Bird, Canine, Hooved, Reptile, Insect }
     public enum Ability { None, Flying, MightyLeap, SplitStrike, Deathtouch, Strafe, Submerge, TriStrike, Sharp }
-    public enum CardMetaCategory { ChoiceNode, TraderOffer, Rare }
-    public enum CardTemple { Nature, Undead, Tech, Wizard }
+    public enum CardMetaCategory { ChoiceNode, Rare }
+    public enum CardTemple { Nature, Undead }
     public enum AbilityMetaCategory { Part1Rulebook, Part1Modular }
-    public enum SpecialStatIcon { None, Ants }
-    public enum AscensionChallenge { None, LessConsumables, StartingDamage }
+    public enum SpecialStatIcon { None }
+    public enum AscensionChallenge { None, LessConsumables }
     public enum CursorType { Default = 0 }
 
     public class CardAppearanceBehaviour
     {
         public enum Appearance
         {
-            RareCardBackground, TerrainBackground, TerrainLayout, GoldPelt, AnimatedPortrait,
+            RareCardBackground, TerrainLayout, GoldPelt, AnimatedPortrait,
             AlternatingMainDecal, SpecialCardBack,
         }
     }
@@ -55,7 +55,6 @@ namespace DiskCardGame
         public List<Texture> Decals => decals;
         public string DisplayedNameEnglish => displayedName;
         public SpecialStatIcon SpecialStatIcon => SpecialStatIcon.None;
-        public bool IsOfTribe(Tribe t) => tribes.Contains(t);
     }
 
     public static class CardLoader

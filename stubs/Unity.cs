@@ -19,7 +19,6 @@ namespace UnityEngine
         public static Vector2 operator /(Vector2 a, float f) => new Vector2(a.x / f, a.y / f);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Vector3
@@ -107,7 +106,7 @@ namespace UnityEngine
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Delete = 127,
+        None = 0, Backspace = 8, Return = 13, Escape = 27, Delete = 127,
         A = 97, C = 99, V = 118, X = 120,
         KeypadEnter = 271, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Home = 278, End = 279,
     }
