@@ -94,7 +94,7 @@ namespace KCMDeckBuilder.Example
         // The menu screen and its button, then each text of the last frame at its screen rect.
         private string Screen()
         {
-            string screen = Menu.isActiveAndEnabled ? "menu: " + Menu.CurrentScreen : "menu left: in the game";
+            string screen = Menu.isActiveAndEnabled ? "menu: " + Menu.CurrentScreen : "menu left for the game, " + RunText();
             GBC.PixelText label = BuildButton()?.GetComponentInChildren<GBC.PixelText>();
             if (label != null) screen += ", button " + label.Text;
             return screen + string.Concat(Engine.Texts.Select(t => string.Format(CultureInfo.InvariantCulture,

@@ -190,9 +190,8 @@ namespace KCMDeckBuilder.Tests
             Assert.True(s.Shows("INVALID DECK: THE DECK IS EMPTY."));
             s.Click("ELK");
             s.Click("START WITH THIS DECK");
-            Assert.StartsWith("menu left", s.Run("screen"));
+            Assert.StartsWith("menu left for the game, run deck: Elk\n", s.Run("screen"));
             Assert.Equal(Plugin.CustomDeckId, AscensionSaveData.Data.currentStarterDeck);
-            Assert.Equal(new[] { "Elk" }, AscensionSaveData.Data.currentRun.playerDeck.Cards.Select(c => c.name));
         }
     }
 }
