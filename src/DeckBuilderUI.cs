@@ -415,7 +415,7 @@ namespace KCMDeckBuilder
         // open and on rule changes.
         private void RebuildPool()
         {
-            // Starter names are read first, because the pool is built from them.
+            // Starter names are read first; the filter tabs and the search use them.
             starterNames = CardRules.StarterCardNames();
             CardFace.ClearCache();
             visibleCache = null; // Its cards may not be in the new pool.
