@@ -79,7 +79,6 @@ namespace DiskCardGame
 
     public class StarterDeckInfo : ScriptableObject
     {
-        public string title;
         public List<CardInfo> cards = new List<CardInfo>();
     }
 

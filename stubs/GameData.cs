@@ -56,7 +56,7 @@ namespace DiskCardGame
                 Sigil(Ability.Sharp, "Sharp Quills", "A card that strikes [creature] takes 1 damage.", true),
             };
             Fill(ScriptableObjectLoader<AbilityInfo>.AllData, sigils);
-            Fill(AbilityManager.AllAbilities, sigils.Select(s => new AbilityManager.FullAbility { Id = s.ability, Info = s }));
+            Fill(AbilityManager.AllAbilities, sigils.Select(s => new AbilityManager.FullAbility { Id = s.ability }));
             Fill(ProgressionData.Learned, new[] { Ability.Flying, Ability.MightyLeap, Ability.Strafe, Ability.Submerge });
 
             foreach (var item in new[] { Item("SquirrelBottle", "Squirrel Bottle", 1), Item("Pliers", "Pliers", 2),
@@ -108,6 +108,6 @@ namespace DiskCardGame
             { name = name, rulebookName = shown, rulebookDescription = shown + ", an item to use in battle.", powerLevel = power };
 
         private static StarterDeckInfo Deck(string name, params string[] cards) => new StarterDeckInfo
-            { name = name, title = name, cards = cards.Select(CardLoader.GetCardByName).ToList() };
+            { name = name, cards = cards.Select(CardLoader.GetCardByName).ToList() };
     }
 }

@@ -14,7 +14,6 @@ namespace InscryptionAPI.Ascension
         {
             public StarterDeckInfo Info;
             public List<string> CardNames;
-            public int UnlockLevel;
         }
 
         public static List<FullStarterDeck> AllDecks { get; } = new List<FullStarterDeck>();
@@ -25,10 +24,9 @@ namespace InscryptionAPI.Ascension
             var info = new StarterDeckInfo
             {
                 name = pluginGuid + "_" + name,
-                title = title,
                 cards = cardNames.Select(CardLoader.GetCardByName).Where(c => c != null).ToList(),
             };
-            var deck = new FullStarterDeck { Info = info, CardNames = cardNames.ToList(), UnlockLevel = unlockLevel };
+            var deck = new FullStarterDeck { Info = info, CardNames = cardNames.ToList() };
             AllDecks.Add(deck);
             ScriptableObjectLoader<StarterDeckInfo>.AllData.Add(info);
             AscensionUnlockSchedule.DeckLevels[info.name] = unlockLevel;
@@ -66,7 +64,6 @@ namespace InscryptionAPI.Card
         public class FullAbility
         {
             public Ability Id;
-            public AbilityInfo Info;
             public string ModGUID;
             public Type AbilityBehavior;
         }
