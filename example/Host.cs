@@ -76,6 +76,7 @@ namespace KCMDeckBuilder.Example
                 case "trader": output = "first-row trader: " + (MapGenerator.ForceFirstNodeTraderForAscension(1) ? "yes" : "no"); break;
                 case "dialogue":
                     TextDisplayer shown = TextDisplayer.Instance;
+                    shown.LastShown = null;
                     var playing = shown.PlayDialogueEvent(rest);
                     while (playing.MoveNext()) { }
                     output = "dialogue " + rest + ": " + (shown.LastShown == rest ? "played" : "skipped");
@@ -120,7 +121,7 @@ namespace KCMDeckBuilder.Example
         /// <summary>The game closes: its objects and the plug-ins' hooks go.</summary>
         public void Dispose()
         {
-            new Harmony(Plugin.Guid).UnpatchAll();
+            new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
             Engine.Clear();
         }
     }

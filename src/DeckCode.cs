@@ -73,13 +73,20 @@ namespace KCMDeckBuilder
         internal static string Encode(DeckSpec spec) =>
             CodePrefix + Convert.ToBase64String(Encoding.UTF8.GetBytes(ToText(spec, ",")));
 
-        /// <summary>The deck in a code, or null for null, empty or any other text.</summary>
+        /// <summary>
+        /// The deck in a code, or null for null, empty or any other text, and for a code without
+        /// a card, which COPY CODE never makes.
+        /// </summary>
         internal static DeckSpec DecodeSpec(string code)
         {
             string text = code?.Trim();
             if (string.IsNullOrEmpty(text) || !text.StartsWith(CodePrefix, StringComparison.Ordinal))
                 return null;
-            try { return Parse(Encoding.UTF8.GetString(Convert.FromBase64String(text.Substring(CodePrefix.Length)))); }
+            try
+            {
+                DeckSpec spec = Parse(Encoding.UTF8.GetString(Convert.FromBase64String(text.Substring(CodePrefix.Length))));
+                return spec.Cards.Count > 0 ? spec : null;
+            }
             catch (FormatException) { return null; }
         }
     }

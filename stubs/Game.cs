@@ -1,6 +1,7 @@
 // Stand-in for the card game itself: its card, sigil, item and deck data classes, unlocks, the
 // ascension save with its save file, runs, the map's first trader, dialogue and the ascension
 // menu. What the plug-in hooks is a real method; sound, cursor and 3D parts do nothing.
+// It also stands in for Unity UI's Text and TextMeshPro's font asset, which only hold values.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -279,7 +280,7 @@ namespace DiskCardGame
 
     public class TextDisplayer : Singleton<TextDisplayer>
     {
-        public string LastShown { get; private set; }
+        public string LastShown { get; set; }
 
         // The dialogue shows as the returned enumerator runs.
         [MethodImpl(MethodImplOptions.NoInlining)]

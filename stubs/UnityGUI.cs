@@ -22,11 +22,7 @@ namespace UnityEngine
         public bool command { get; set; }
         // Kept in screen pixels; read in the coordinates of the scroll view and matrix in force.
         internal Vector2 rawMouse;
-        public Vector2 mousePosition
-        {
-            get => GUI.ToLocal(rawMouse);
-            set => rawMouse = GUIUtility.GUIToScreenPoint(value);
-        }
+        public Vector2 mousePosition => GUI.ToLocal(rawMouse);
         public void Use() => type = EventType.Used;
     }
 

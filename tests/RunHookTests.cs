@@ -72,11 +72,11 @@ namespace KCMDeckBuilder.Tests
         public void ResetRunPunishmentIsSkippedForTheCustomDeckOnly()
         {
             using var s = new Session();
+            s.Run("deck Vanilla");
+            Assert.Equal("dialogue ResetRunPunishment: played", s.Run("dialogue ResetRunPunishment"));
             s.Run(Custom);
             Assert.Equal("dialogue ResetRunPunishment: skipped", s.Run("dialogue ResetRunPunishment"));
             Assert.Equal("dialogue Intro: played", s.Run("dialogue Intro"));
-            s.Run("deck Vanilla");
-            Assert.Equal("dialogue ResetRunPunishment: played", s.Run("dialogue ResetRunPunishment"));
         }
     }
 }
