@@ -27,8 +27,11 @@ namespace KCMDeckBuilder.Example
             GameData.Load();
             SaveManager.SaveFolder = gameFolder;
             SaveFile.IsAscension = true;
-            // The loader starts plug-ins before the game reads its save and shows the menu.
-            Chainloader.Load(typeof(Plugin).Assembly, new GameObject("BepInEx_Manager"));
+            // The loader starts plug-ins, the game data's mod too, before the game reads its save
+            // and shows the menu.
+            var manager = new GameObject("BepInEx_Manager");
+            Chainloader.Load(typeof(GameData).Assembly, manager);
+            Chainloader.Load(typeof(Plugin).Assembly, manager);
             SaveManager.LoadFromFile();
             new GameObject("TextDisplayer").AddComponent<TextDisplayer>();
             Menu = AscensionMenuScreens.Create(summaryButton);
@@ -49,6 +52,7 @@ namespace KCMDeckBuilder.Example
                 case "click": Engine.Click(Number(args[0]), Number(args[1]), 0); break;
                 case "rclick": Engine.Click(Number(args[0]), Number(args[1]), 1); break;
                 case "move": Engine.MoveMouse(Number(args[0]), Number(args[1])); break;
+                case "scroll": Engine.Scroll(Number(args[0]), Number(args[1]), Number(args[2])); break;
                 case "key": Engine.Key((KeyCode)Enum.Parse(typeof(KeyCode), rest, true), '\0'); break;
                 case "type": foreach (char c in rest) Engine.Key(KeyCode.None, c); break;
                 case "wait": Engine.Wait(Number(rest)); break;

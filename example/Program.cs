@@ -7,7 +7,7 @@ if (args.Length < 1)
     return 2;
 }
 using var host = new Host(args[0]);
-Console.WriteLine("Ascension menu on the starter-deck screen. Commands: screen, click X Y, rclick X Y, move X Y, key NAME, " +
+Console.WriteLine("Ascension menu on the starter-deck screen. Commands: screen, click X Y, rclick X Y, move X Y, scroll X Y DELTA, key NAME, " +
                   "type TEXT, wait SECONDS, clip [TEXT], build, menu SCREEN, deck ID, newrun, endrun, save, load, trader, dialogue ID");
 string line;
 while ((line = Console.ReadLine()) != null)

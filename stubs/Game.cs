@@ -231,6 +231,7 @@ namespace DiskCardGame
             {
                 "currentStarterDeck=" + d.currentStarterDeck,
                 "challengeLevel=" + d.challengeLevel,
+                "activeChallenges=" + string.Join(",", d.activeChallenges),
                 "numRunsSinceReachedFirstBoss=" + d.numRunsSinceReachedFirstBoss,
             };
             if (d.currentRun != null)
@@ -255,6 +256,7 @@ namespace DiskCardGame
             AscensionSaveData d = saveFile.ascensionData;
             d.currentStarterDeck = f["currentStarterDeck"];
             d.challengeLevel = int.Parse(f["challengeLevel"]);
+            d.activeChallenges = Split(f["activeChallenges"]).Select(c => (AscensionChallenge)Enum.Parse(typeof(AscensionChallenge), c)).ToList();
             d.numRunsSinceReachedFirstBoss = int.Parse(f["numRunsSinceReachedFirstBoss"]);
             if (!f.ContainsKey("run.deck")) return;
             d.currentRun = new RunState();

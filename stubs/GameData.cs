@@ -1,7 +1,8 @@
 // Stand-in for the game's data files: a small set of cards, sigils, items and starter decks, the
-// unlocks of a fresh save, and the game's registries filled from them.
+// unlocks of a fresh save, and the game's registries filled from them; and a mod that adds a card.
 using System.Collections.Generic;
 using System.Linq;
+using BepInEx;
 using InscryptionAPI.Card;
 using UnityEngine;
 using Appearance = DiskCardGame.CardAppearanceBehaviour.Appearance;
@@ -82,7 +83,7 @@ namespace DiskCardGame
             foreach (T v in values) target.Add(v);
         }
 
-        private static CardInfo Card(string name, string displayed, int blood, int bones, int attack, int health,
+        internal static CardInfo Card(string name, string displayed, int blood, int bones, int attack, int health,
                                      CardMetaCategory? category, Tribe tribe = Tribe.None, Ability sigil = Ability.None)
         {
             var c = new CardInfo
@@ -109,5 +110,14 @@ namespace DiskCardGame
 
         private static StarterDeckInfo Deck(string name, params string[] cards) => new StarterDeckInfo
             { name = name, cards = cards.Select(CardLoader.GetCardByName).ToList() };
+    }
+
+    // Another mod, loaded beside the plug-in: one card, named as the modding API names a mod's
+    // cards, "<guid>_<Name>".
+    [BepInPlugin("sample.pack", "Sample Pack", "1.0.0")]
+    public class SamplePack : BaseUnityPlugin
+    {
+        private void Awake() => ScriptableObjectLoader<CardInfo>.AllData.Add(
+            GameData.Card("sample.pack_Ghost", "Ghost", 1, 0, 1, 1, CardMetaCategory.ChoiceNode));
     }
 }

@@ -432,6 +432,13 @@ namespace UnityEngine
             queued.Add(new Event { type = EventType.MouseUp, button = button, rawMouse = mouse });
         }
 
+        // A wheel turn at screen pixels, delta pixels, positive down.
+        public static void Scroll(float x, float y, float delta)
+        {
+            MoveMouse(x, y);
+            queued.Add(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, delta), rawMouse = mouse });
+        }
+
         public static void Key(KeyCode key, char character)
         {
             Input.down.Add(key);

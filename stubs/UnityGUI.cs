@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, Repaint = 7, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Used = 12 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
@@ -20,6 +20,7 @@ namespace UnityEngine
         public bool shift { get; set; }
         public bool control { get; set; }
         public bool command { get; set; }
+        public Vector2 delta { get; set; }
         // Kept in screen pixels; read in the coordinates of the scroll view and matrix in force.
         internal Vector2 rawMouse;
         public Vector2 mousePosition => GUI.ToLocal(rawMouse);
@@ -97,8 +98,12 @@ namespace UnityEngine
     public static class GUI
     {
         internal static readonly List<KeyValuePair<string, Rect>> drawn = new List<KeyValuePair<string, Rect>>();
-        // Open scroll views: where each one's content origin and visible area are on screen.
-        private static readonly Stack<KeyValuePair<Vector2, Rect>> views = new Stack<KeyValuePair<Vector2, Rect>>();
+        // An open scroll view: its content origin, visible area and rect on screen, its scroll and
+        // how far its content lets it scroll.
+        private sealed class View { internal Vector2 origin, scroll, max; internal Rect area, rect; }
+        private static readonly Stack<View> views = new Stack<View>();
+        // A wheel turn a view took, by the view's screen rect, given back when the view begins next.
+        private static readonly Dictionary<Rect, Vector2> wheeled = new Dictionary<Rect, Vector2>();
         private static Rect? focused; // The text field with the keyboard, by its screen rect.
 
         public static GUISkin skin { get; set; } = new GUISkin();
@@ -111,7 +116,7 @@ namespace UnityEngine
             matrix = Matrix4x4.identity;
         }
 
-        private static Vector2 Origin => views.Count > 0 ? views.Peek().Key : Vector2.zero;
+        private static Vector2 Origin => views.Count > 0 ? views.Peek().origin : Vector2.zero;
         internal static Vector2 ToScreen(Vector2 p) => matrix.MultiplyPoint(p + Origin);
         internal static Vector2 ToLocal(Vector2 screen) => (Vector2)matrix.inverse.MultiplyPoint(screen) - Origin;
         private static Rect ToScreen(Rect r)
@@ -120,7 +125,7 @@ namespace UnityEngine
             return new Rect(a.x, a.y, b.x - a.x, b.y - a.y);
         }
         // Inside the innermost scroll view's visible area, or anywhere outside scroll views.
-        private static bool Visible(Vector2 screen) => views.Count == 0 || views.Peek().Value.Contains(screen);
+        private static bool Visible(Vector2 screen) => views.Count == 0 || views.Peek().area.Contains(screen);
 
         private static bool Pressed(Rect r, int button)
         {
@@ -173,18 +178,31 @@ namespace UnityEngine
             BeginScrollView(position, scroll, view, false, false);
         public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view, bool alwaysHorizontal, bool alwaysVertical)
         {
-            Rect area = ToScreen(position);
+            Rect rect = ToScreen(position), area = rect;
             if (views.Count > 0)
             {
                 // Only what is visible in the outer view too.
-                Rect outer = views.Peek().Value;
+                Rect outer = views.Peek().area;
                 float x0 = Mathf.Max(area.x, outer.x), y0 = Mathf.Max(area.y, outer.y);
                 area = new Rect(x0, y0, Mathf.Max(0f, Mathf.Min(area.xMax, outer.xMax) - x0), Mathf.Max(0f, Mathf.Min(area.yMax, outer.yMax) - y0));
             }
-            views.Push(new KeyValuePair<Vector2, Rect>(Origin + position.position - scroll, area));
+            if (wheeled.TryGetValue(rect, out Vector2 turned)) { scroll = turned; wheeled.Remove(rect); }
+            // Held within the content, which may have shrunk since.
+            var max = new Vector2(Mathf.Max(0f, view.width - position.width), Mathf.Max(0f, view.height - position.height));
+            scroll = new Vector2(Mathf.Clamp(scroll.x, 0f, max.x), Mathf.Clamp(scroll.y, 0f, max.y));
+            views.Push(new View { origin = Origin + position.position - scroll, scroll = scroll, max = max, area = area, rect = rect });
             return scroll;
         }
-        public static void EndScrollView() => views.Pop();
+        // The innermost view under the wheel takes the turn, held within its content, and shows it
+        // from the next event on.
+        public static void EndScrollView()
+        {
+            View v = views.Pop();
+            Event e = Event.current;
+            if (e.type != EventType.ScrollWheel || !v.area.Contains(e.rawMouse)) return;
+            wheeled[v.rect] = new Vector2(Mathf.Clamp(v.scroll.x + e.delta.x, 0f, v.max.x), Mathf.Clamp(v.scroll.y + e.delta.y, 0f, v.max.y));
+            e.Use();
+        }
     }
 
     public static class GUIUtility

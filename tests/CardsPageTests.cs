@@ -1,26 +1,9 @@
 using System.Linq;
-using BepInEx;
-using DiskCardGame;
 using UnityEngine;
 using Xunit;
 
 namespace KCMDeckBuilder.Tests
 {
-    // A mod that adds one card, loaded beside the plug-in as the loader loads any mod.
-    [BepInPlugin("test.pack", "Test Pack", "1.0.0")]
-    public class TestPack : BaseUnityPlugin
-    {
-        private void Awake()
-        {
-            ScriptableObjectLoader<CardInfo>.AllData.Add(new CardInfo
-            {
-                name = "test.pack_Ghost", displayedName = "Ghost", cost = 1, baseHealth = 1,
-                metaCategories = { CardMetaCategory.ChoiceNode },
-                portraitTex = Sprite.Create(new Texture2D(114, 94), new Rect(0f, 0f, 114f, 94f), Vector2.zero),
-            });
-        }
-    }
-
     // The cards page: adding and removing within the limits, tabs, packs, search, sort, tips.
     public class CardsPageTests
     {
@@ -52,9 +35,9 @@ namespace KCMDeckBuilder.Tests
             Assert.True(s.Shows("MANTIS GOD") && s.Shows("MOOSE BUCK"));
             Assert.False(s.Shows("ADDER"));
             s.Click("ALL");
-            Assert.True(s.Texts.IndexOf("ADDER") < s.Texts.IndexOf("GOLDEN PELT"));
+            Assert.True(s.Texts.IndexOf("BULLFROG") < s.Texts.IndexOf("GOLDEN PELT"));
             s.Click("SORT: NAME");
-            Assert.True(s.Texts.IndexOf("GOLDEN PELT") < s.Texts.IndexOf("ADDER"));
+            Assert.True(s.Texts.IndexOf("GOLDEN PELT") < s.Texts.IndexOf("BULLFROG"));
             s.Search("AIRBORNE");
             Assert.True(s.Shows("SPARROW") && s.Shows("RAVEN"));
             Assert.False(s.Shows("ADDER"));
@@ -64,12 +47,13 @@ namespace KCMDeckBuilder.Tests
         public void PackButtonShowsOneModsCards()
         {
             using var s = new Session();
-            BepInEx.Bootstrap.Chainloader.Load(typeof(TestPack).Assembly, new GameObject("Mods"));
             s.Run("build");
             Assert.True(s.Shows("MODDED"));
             s.Click("PACK: ALL");
-            Assert.True(s.Shows("PACK: Test Pack"));
+            Assert.True(s.Shows("PACK: Sample Pack"));
             Assert.Equal(new[] { "GHOST" }, s.Texts.Where(t => t == "GHOST" || t == "ADDER"));
+            s.Click("PACK: Sample Pack");
+            Assert.Equal(new[] { "ADDER", "GHOST" }, s.Texts.Where(t => t == "GHOST" || t == "ADDER"));
         }
 
         [Fact]

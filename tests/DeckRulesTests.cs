@@ -68,7 +68,7 @@ namespace KCMDeckBuilder.Tests
         {
             using var s = new Session();
             List<CardInfo> pool = CardRules.CardPool();
-            Assert.Equal(new[] { "ALL", "COMMON", "RARE", "STARTER", "PELTS", "BOSS", "OTHER" }, DeckLogic.Filters(pool));
+            Assert.Equal(new[] { "ALL", "COMMON", "RARE", "STARTER", "PELTS", "BOSS", "OTHER", "MODDED" }, DeckLogic.Filters(pool));
             Assert.DoesNotContain("RARE", DeckLogic.Filters(pool.Where(c => !CardRules.IsRare(c)).ToList()));
             HashSet<string> starter = CardRules.StarterCardNames();
             var cache = new Dictionary<CardInfo, string>();
