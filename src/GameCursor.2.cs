@@ -6,7 +6,7 @@ using UnityEngine;
 namespace KCMDeckBuilder
 {
     // Draws the modded screens with the cursor and hover-trail the game uses.
-    internal class GameCursor
+    internal class GameCursor2
     {
         /// <summary>
         /// Each trail ghost fades out over this many seconds of unscaled time, then Draw drops it

@@ -25,7 +25,7 @@ namespace DiskCardGame
     public enum AbilityMetaCategory { Part1Rulebook, Part1Modular }
     public enum SpecialStatIcon { None }
     public enum AscensionChallenge { None, LessConsumables }
-    public enum CursorType { Default = 0 }
+    public enum CursorType { Default = 0, Pointer = 10 }
 
     public class CardAppearanceBehaviour
     {

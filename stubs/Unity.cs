@@ -116,6 +116,9 @@ namespace UnityEngine
         public virtual string name { get; set; }
         public HideFlags hideFlags { get; set; }
 
+        // Unity's test for an object that is set.
+        public static implicit operator bool(Object o) => o != null;
+
         public static T Instantiate<T>(T original) where T : Object => (T)original.Copy(null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.Copy(parent);
         internal virtual Object Copy(Transform parent) => (Object)MemberwiseClone();
