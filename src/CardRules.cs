@@ -235,7 +235,7 @@ namespace KCMDeckBuilder
                     // A third-party deck's own data can hold a null entry or a name that
                     // cannot even be read; skipping its deck is better than dying there.
                     // The plugin's own deck is skipped.
-                    if (deck == null || deck.cards == null || deck.name == "brivalix.inscryption.kcmdeckbuilder_Custom" ||
+                    if (deck == null || deck.cards == null || deck.name == Plugin.CustomDeckId ||
                         !include(deck))
                         continue;
                     foreach (CardInfo c in deck.cards)
@@ -260,7 +260,7 @@ namespace KCMDeckBuilder
             // A starter deck counts when it is unlocked for the current challenge level;
             // the vanilla deck always does.
             HashSet<string> unlockedStarter = DeckCardNames(d => !Plugin.OnlyUnlocked.Value ||
-                d.name == "Vanilla" ||
+                d.name == Plugin.VanillaDeckId ||
                 AscensionUnlockSchedule.StarterDeckIsUnlockedForLevel(d.name, AscensionSaveData.Data.challengeLevel));
             // All starter decks, whether unlocked or not, so a locked deck's cards are never filed
             // as "other" cards.

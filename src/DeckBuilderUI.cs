@@ -360,7 +360,7 @@ namespace KCMDeckBuilder
         private void DrawFallbackButton()
         {
             // The starter-deck id under which the custom deck is picked.
-            bool mine = AscensionSaveData.Data.currentStarterDeck == "brivalix.inscryption.kcmdeckbuilder_Custom";
+            bool mine = AscensionSaveData.Data.currentStarterDeck == Plugin.CustomDeckId;
             if (FrameButton(R(vw / u / 2f - 150f, 116f, 300f, 34f), mine ? "CUSTOM DECK [SELECTED]" : CustomTitle, false, 16, false))
                 Open();
         }

@@ -24,7 +24,7 @@ namespace KCMDeckBuilder
             // Finalizer then do nothing.
             __state = null;
             if (AscensionSaveData.Data.currentStarterDeck !=
-                "brivalix.inscryption.kcmdeckbuilder_Custom")
+                Plugin.CustomDeckId)
                 return;
             System.Collections.Generic.List<CardInfo> fresh = null;
             try
@@ -42,7 +42,7 @@ namespace KCMDeckBuilder
                 Plugin.Log.LogWarning("Custom deck invalid, using the Vanilla deck.");
                 // The Vanilla fallback leaves __state null, so the run-start items are not applied
                 // and the counter is untouched.
-                starterDeck = StarterDecksUtil.GetInfo("Vanilla").cards;
+                starterDeck = StarterDecksUtil.GetInfo(Plugin.VanillaDeckId).cards;
                 return;
             }
             starterDeck = fresh;
@@ -93,7 +93,7 @@ namespace KCMDeckBuilder
             {
                 // Only a run in progress with the custom deck keeps its counter.
                 if (__instance.currentRun != null &&
-                    __instance.currentStarterDeck == "brivalix.inscryption.kcmdeckbuilder_Custom")
+                    __instance.currentStarterDeck == Plugin.CustomDeckId)
                     KeepCounter = __instance.numRunsSinceReachedFirstBoss;
             }
             catch (Exception ex)
@@ -134,7 +134,7 @@ namespace KCMDeckBuilder
                 if (RunState.Run.regionTier != 0)
                     return;
                 if (AscensionSaveData.Data.currentStarterDeck !=
-                        "brivalix.inscryption.kcmdeckbuilder_Custom")
+                        Plugin.CustomDeckId)
                     return;
                 // Overrides the game's result in both directions: with no pelt, the trader is
                 // removed. On an exception the game's result stands.
@@ -163,10 +163,10 @@ namespace KCMDeckBuilder
                     return;
                 // Restored before the swap, so the file gets the kept counter.
                 EndRunPatch.Restore(d);
-                bool custom = d.currentStarterDeck == "brivalix.inscryption.kcmdeckbuilder_Custom";
+                bool custom = d.currentStarterDeck == Plugin.CustomDeckId;
                 if (custom)
                 {
-                    d.currentStarterDeck = "Vanilla";
+                    d.currentStarterDeck = Plugin.VanillaDeckId;
                     __state = d;
                 }
                 // LoadPatch reads this flag to tell a real Vanilla choice from a swapped custom
@@ -184,7 +184,7 @@ namespace KCMDeckBuilder
             // Put back after the write, even when it throws, so the running game still sees the
             // custom deck.
             if (__state != null)
-                __state.currentStarterDeck = "brivalix.inscryption.kcmdeckbuilder_Custom";
+                __state.currentStarterDeck = Plugin.CustomDeckId;
             return __exception;
         }
     }
@@ -200,8 +200,8 @@ namespace KCMDeckBuilder
             {
                 AscensionSaveData d = GameInternals.LoadedAscensionData;
                 // The custom deck is saved as Vanilla - with the custom flag raised, restore its ID.
-                if (d != null && Plugin.CustomSelected && d.currentStarterDeck == "Vanilla")
-                    d.currentStarterDeck = "brivalix.inscryption.kcmdeckbuilder_Custom";
+                if (d != null && Plugin.CustomSelected && d.currentStarterDeck == Plugin.VanillaDeckId)
+                    d.currentStarterDeck = Plugin.CustomDeckId;
             }
             catch (Exception ex)
             {
@@ -223,7 +223,7 @@ namespace KCMDeckBuilder
             {
                 AscensionSaveData d = GameInternals.LoadedAscensionData;
                 if (d == null || !SaveFile.IsAscension ||
-                    d.currentStarterDeck != "brivalix.inscryption.kcmdeckbuilder_Custom")
+                    d.currentStarterDeck != Plugin.CustomDeckId)
                     return true;
             }
             catch
