@@ -728,8 +728,8 @@ namespace KCMDeckBuilder
         {
             // Example: one Less Consumables active gives 2 slots. If the save data can't be read,
             // 3.
-            try { return Mathf.Max(0, 3 - AscensionSaveData.Data.GetNumChallengesOfTypeActive(AscensionChallenge.LessConsumables)); }
-            catch { return 3; }
+            try { return Mathf.Max(0, RunStart.MaxItems - AscensionSaveData.Data.GetNumChallengesOfTypeActive(AscensionChallenge.LessConsumables)); }
+            catch { return RunStart.MaxItems; }
         }
 
         private void RebuildExtras()
@@ -761,7 +761,7 @@ namespace KCMDeckBuilder
         {
             // Only offered items, at most 3; the rest count as dropped. Example: 5 offered names
             // keep 3 and drop 2.
-            startItems = items.Where(n => itemChoices.Exists(i => i.name == n)).Take(3).ToList();
+            startItems = items.Where(n => itemChoices.Exists(i => i.name == n)).Take(RunStart.MaxItems).ToList();
             int dropped = items.Count - startItems.Count;
             // Cleared first, so a totem that doesn't parse or isn't offered leaves none.
             totemTribe = Tribe.None; totemSigil = null;
@@ -851,7 +851,7 @@ namespace KCMDeckBuilder
                 if (click == Click.Add)
                 {
                     // Three is the most a run starts with.
-                    if (startItems.Count >= 3) Flash("At most " + 3 + " items.");
+                    if (startItems.Count >= RunStart.MaxItems) Flash("At most " + RunStart.MaxItems + " items.");
                     else startItems.Add(item.name);
                 }
                 else
@@ -867,13 +867,13 @@ namespace KCMDeckBuilder
         private void DrawItemSlots(float x, float y, out string note, out bool warn)
         {
             // Fewer than 3 slots only when Less Consumables is active.
-            bool taken = ItemSlots() < 3; // Less Consumables is on.
+            bool taken = ItemSlots() < RunStart.MaxItems; // Less Consumables is on.
             float size = 30f * u;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < RunStart.MaxItems; i++)
             {
                 Rect slot = new Rect(x + i * (size + 6f * u), y, size, size);
                 // The third slot is the one Less Consumables takes away.
-                bool lost = i == 2;
+                bool lost = i == RunStart.MaxItems - 1;
                 var id = i < startItems.Count ? itemChoices.Find(c => c.name == startItems[i]) : null;
                 // Highlighted only when that slot is filled and the challenge is active.
                 if (lost && id != null && taken)
@@ -897,7 +897,7 @@ namespace KCMDeckBuilder
                     else if (id != null) SetHoverTip(ItemTip(id), slot);
                 }
             }
-            bool full = startItems.Count >= 3;
+            bool full = startItems.Count >= RunStart.MaxItems;
             warn = full && taken;
             note = startItems.Count == 0 ? "NONE PICKED = THE GAME'S USUAL ITEMS. THE LAST SLOT (!) IS LOST WITH THE LESS CONSUMABLES CHALLENGE."
                 : full ? "WITH THE LESS CONSUMABLES CHALLENGE, THE ITEM IN THE LAST SLOT (!) STAYS BEHIND."
@@ -908,7 +908,7 @@ namespace KCMDeckBuilder
         {
             if (itemChoices.Count == 0) { Flash("No items to pick from."); return; }
             // Three independent picks; repeats are allowed.
-            startItems = Enumerable.Range(0, 3).Select(_ => itemChoices[rng.Next(itemChoices.Count)].name).ToList();
+            startItems = Enumerable.Range(0, RunStart.MaxItems).Select(_ => itemChoices[rng.Next(itemChoices.Count)].name).ToList();
             ExtrasChanged();
         }
 
@@ -950,7 +950,7 @@ namespace KCMDeckBuilder
             // Sized like TileGrid with TotemTileSize. At u = 1.5, scale 0.75 gives tiles of 93.75
             // by 142.5.
             float scale = Mathf.Max(1f, Mathf.Floor(u)) * TotemTileSize;
-            float tw = 125f * scale, th = 190f * scale, gap = 14f * u;
+            float tw = CardFace.W * scale, th = CardFace.H * scale, gap = 14f * u;
             int each = Mathf.Max(1, (int)((v.width - 24f * u) / (tw + gap)));
             // At most two rows, so the sigil grid stays in view.
             int rows = Mathf.Min(2, (tribeChoices.Count + each - 1) / each);
@@ -1833,7 +1833,7 @@ namespace KCMDeckBuilder
             // Tiles grow only in whole steps of u (1.5 stays 1), so card art keeps whole pixels.
             // The size argument shrinks them further, as for the totem tiles.
             float scale = Mathf.Max(1f, Mathf.Floor(u)) * size;
-            float tw = 125f * scale, th = 190f * scale, gap = 14f * u;
+            float tw = CardFace.W * scale, th = CardFace.H * scale, gap = 14f * u;
             // Tiles per row, at least one. Example: u = 1.5, a view 1317 wide and scale 1 give
             // tiles of 125 plus a gap of 21, and (1317 - 36) / 146 = 8.7, so 8 per row.
             int each = Mathf.Max(1, (int)((view.width - 24f * u) / (tw + gap)));
@@ -1902,7 +1902,7 @@ namespace KCMDeckBuilder
 
         private void DrawCopyBadge(Rect card, string badge)
         {
-            float scale = card.width / 125f;
+            float scale = card.width / CardFace.W;
             Rect r = new Rect(card.x + 5f * scale, card.y + 32f * scale, 32f * u, 24f * u);
             GUI.DrawTexture(r, texRed);
             Label(r, badge, 15, Bg, TextAnchor.MiddleCenter);

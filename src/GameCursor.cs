@@ -8,7 +8,7 @@ namespace KCMDeckBuilder
     // is shown instead.
     internal class GameCursor
     {
-        private const DiskCardGame.CursorType PointerCursor = (DiskCardGame.CursorType)10;
+        private const DiskCardGame.CursorType PointerCursor = DiskCardGame.CursorType.Pointer;
 
         private List<Sprite> sprites;
         private List<Sprite> downSprites;
