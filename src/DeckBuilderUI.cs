@@ -874,15 +874,15 @@ namespace KCMDeckBuilder
                 Rect slot = new Rect(x + i * (size + 6f * u), y, size, size);
                 // The third slot is the one Less Consumables takes away.
                 bool lost = i == RunStart.MaxItems - 1;
-                var id = i < startItems.Count ? itemChoices.Find(c => c.name == startItems[i]) : null;
+                var item = i < startItems.Count ? itemChoices.Find(c => c.name == startItems[i]) : null;
                 // Highlighted only when that slot is filled and the challenge is active.
-                if (lost && id != null && taken)
+                if (lost && item != null && taken)
                     GUI.Box(new Rect(slot.x - 2f * u, slot.y - 2f * u, slot.width + 4f * u, slot.height + 4f * u), GUIContent.none, frameFilledHover);
                 if (i < startItems.Count)
                 { // An item's art is transparent: paint a card-colored panel first.
                     var color = GUI.color; GUI.color = CardFace.Paper;
                     GUI.DrawTexture(slot, Texture2D.whiteTexture); GUI.color = color;
-                    if (id != null) Art.Draw(new Rect(slot.x + 2f * u, slot.y + 2f * u, slot.width - 4f * u, slot.height - 4f * u), ItemSprite(id));
+                    if (item != null) Art.Draw(new Rect(slot.x + 2f * u, slot.y + 2f * u, slot.width - 4f * u, slot.height - 4f * u), ItemSprite(item));
                 }
                 GUI.Box(slot, GUIContent.none, frame);
                 if (lost)
@@ -894,7 +894,7 @@ namespace KCMDeckBuilder
                 if (Over(slot))
                 {
                     if (lost) SetHoverTip(lastSlotTip, slot);
-                    else if (id != null) SetHoverTip(ItemTip(id), slot);
+                    else if (item != null) SetHoverTip(ItemTip(item), slot);
                 }
             }
             bool full = startItems.Count >= RunStart.MaxItems;
@@ -1004,13 +1004,12 @@ namespace KCMDeckBuilder
         private Click PlainCard(Rect r, int id, string name, Texture tex, Rect uv, float aspect, bool picked, string badge)
         {
             bool over = Hover(r, id);
-            bool filled = picked;
             Click click = TileClick(r, over);
             // These tiles play the click here; card tiles play it from TryAdd and RemoveOne.
             if (click != Click.None) CommandLineTextDisplayer.PlayCommandLineClickSound();
             // A picked tile is drawn enlarged like a hovered one, with a red frame behind it.
-            Rect cell = (over || filled) ? new Rect(r.x - 3f * u, r.y - 5f * u, r.width + 6f * u, r.height + 9f * u) : r;
-            if (filled)
+            Rect cell = (over || picked) ? new Rect(r.x - 3f * u, r.y - 5f * u, r.width + 6f * u, r.height + 9f * u) : r;
+            if (picked)
             {
                 GUI.DrawTexture(new Rect(cell.x - 4f * u, cell.y - 4f * u, cell.width + 8f * u, cell.height + 8f * u), texRed);
             }
@@ -1313,7 +1312,7 @@ namespace KCMDeckBuilder
         {
             // Keyed by position, since a text box has no label. textFocus holds this key.
             int id = Key(Kind.TextBox, null, true, box);
-            int em = TextScale(15);
+            int scale = TextScale(15);
             Event ev = Event.current;
             bool focused = textFocus == id;
             if (ev.type == EventType.MouseDown && ev.button == 0)
@@ -1331,7 +1330,7 @@ namespace KCMDeckBuilder
                     }
                     // The mouse x is divided by the text scale to land in the font's own units,
                     // which CaretAt expects.
-                    textCaret = CaretAt(value, (ev.mousePosition.x - area.x) / em);
+                    textCaret = CaretAt(value, (ev.mousePosition.x - area.x) / scale);
                     // Shift-click keeps the anchor and selects up to the click.
                     if (!ev.shift) textAnchor = textCaret;
                     textDragging = true;
@@ -1347,7 +1346,7 @@ namespace KCMDeckBuilder
             }
             else if (focused && ev.type == EventType.MouseDrag && textDragging)
             {
-                textCaret = CaretAt(value, (ev.mousePosition.x - area.x) / em);
+                textCaret = CaretAt(value, (ev.mousePosition.x - area.x) / scale);
                 ev.Use();
             }
             else if (ev.type == EventType.MouseUp) textDragging = false;
@@ -1671,8 +1670,8 @@ namespace KCMDeckBuilder
             if (pixelFont == null || pixelFont.dynamic) return 1;
             // Example: for a bitmap font 12 high, size 16 at u = 1.5 is 24 pixels, so scale 2. A
             // lineHeight of 0 falls back to 10.
-            int digit = pixelFont.lineHeight > 0 ? pixelFont.lineHeight : 10;
-            return Mathf.Max(1, Mathf.RoundToInt((float)F(size) / digit));
+            int lineHeight = pixelFont.lineHeight > 0 ? pixelFont.lineHeight : 10;
+            return Mathf.Max(1, Mathf.RoundToInt((float)F(size) / lineHeight));
         }
 
         // Sets up the text style and, above scale 1, scales the GUI around the
