@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace KCMDeckBuilder;
 
-/// Drawing primitives shared by UI.cs and CardFace.cs.
+/// Drawing primitives shared by DeckBuilderUI.cs, CardFace.cs and GameCursor.cs.
 internal static class Art {
     /// The region of the texture a sprite maps to, in uv units.
     internal static Rect Uv(Sprite s) {
@@ -196,16 +196,16 @@ internal sealed class BitmapText {
         int h = lines.Count * LineHeight - (LineHeight - ascent - 2);
         // TextAnchor runs Upper, Middle, Lower rows of Left, Center, Right. Mod 3 gives the column
         // and divide by 3 the row.
-        int h3 = (int)anchor % 3, v = (int)anchor / 3;
-        float cy = v == 1 ? r.y + (r.height - h) / 2
-                 : v == 0 ? r.y
+        int column = (int)anchor % 3, row = (int)anchor / 3;
+        float cy = row == 1 ? r.y + (r.height - h) / 2
+                 : row == 0 ? r.y
                  : r.yMax - h;
         Color prev = GUI.color;
         GUI.color = color * prev;   // the atlas ink is white; tint it like GUI.contentColor does
         foreach (string line in lines) {
             int w = InkWidth(line);
-            float cx = h3 == 1 ? r.x + (r.width - w) / 2
-                     : h3 == 0 ? r.x
+            float cx = column == 1 ? r.x + (r.width - w) / 2
+                     : column == 0 ? r.x
                      : r.xMax - w;
             // Text panned out of r is cropped away by DrawClipped.
             float x = cx - scrollX;
